@@ -4,12 +4,6 @@ using System.Linq;
 
 namespace renronix.Models;
 
-public enum CrawlMode
-{
-    Simple,
-    Advanced
-}
-
 /// <summary>
 /// A persisted crawl. <see cref="Reports"/> is keyed by input URL, exactly as in
 /// <see cref="CrawlResult.Reports"/>.

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 
 namespace renronix.Models;
 
-/// <summary>
-/// Direction of an average between the latest crawl and the one before it.
-/// </summary>
-public enum Trend { Up, Flat, Down }
-
 public sealed record ProjectSummary(
     int CrawlCount,
     DateTimeOffset LastCrawledAt,

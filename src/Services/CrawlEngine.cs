@@ -35,7 +35,7 @@ public sealed class CrawlEngine : ICrawlEngine
         using var fetcher = new HttpFetcher(settings);
 
         var robotsUri = new Uri(start, "/robots.txt");
-        var robotsFetch = await fetcher.FetchAsync(robotsUri, ct, text: true);
+        var robotsFetch = await fetcher.FetchAsync(robotsUri, ct, forceText: true);
         // Any non-200 answer, including 404 or 5xx, is parsed as an empty robots.txt, so the crawl
         // proceeds with no rules rather than stopping.
         RobotsRules rootRobots = robotsFetch.StatusCode == 200 ? RobotsParser.Parse(robotsFetch.Body) : RobotsParser.Parse("");
@@ -133,7 +133,7 @@ public sealed class CrawlEngine : ICrawlEngine
             {
                 if (robotsCache.TryGetValue(host, out cached)) return cached;
                 var ru = new Uri(u, "/robots.txt");
-                var r = await fetcher.FetchAsync(ru, ct, text: true);
+                var r = await fetcher.FetchAsync(ru, ct, forceText: true);
                 var rules = r.StatusCode == 200 ? RobotsParser.Parse(r.Body) : RobotsParser.Parse("");
                 robotsCache[host] = rules;
                 return rules;

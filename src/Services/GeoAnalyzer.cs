@@ -93,7 +93,7 @@ public static class GeoAnalyzer
         double bot = botAccess switch { BotVerdict.Allowed => 10, BotVerdict.Partial => 5, _ => 0 };
         Contribute(r, "geo.bot_access", bot, 10);
         if (botAccess != BotVerdict.Allowed)
-            Miss(r, botAccess == BotVerdict.Blocked ? Severity.Error : Severity.Warning, "AI Bot Access", "One or more AI crawlers are blocked from this page.", "Allow major AI user-agents in robots.txt unless intentionally withheld.");
+            Miss(r, botAccess == BotVerdict.Blocked ? Severity.Critical : Severity.Warning, "AI Bot Access", "One or more AI crawlers are blocked from this page.", "Allow major AI user-agents in robots.txt unless intentionally withheld.");
 
         return r;
     }

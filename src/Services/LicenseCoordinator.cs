@@ -23,7 +23,7 @@ namespace renronix.Services
 
         /// <summary>Startup: evaluate from the local cache first (instant, works offline), then
         /// refresh once over the network. Never blocks or errors on connectivity failure.</summary>
-        public async Task<LicenseStateKind> EvaluateAtStartupAsync(CancellationToken ct)
+        public async Task<LicenseStateKind> EvaluateAtStartupAsync(CancellationToken ct = default)
         {
             Current = _store.Load();                       // offline/grace path always works off the cache
             if (string.IsNullOrEmpty(Current.LicenseKey))
@@ -47,7 +47,7 @@ namespace renronix.Services
         }
 
         /// <summary>Activate a license key on this device and store its expiry date.</summary>
-        public async Task<ActivateResult> ActivateAsync(string key, CancellationToken ct)
+        public async Task<ActivateResult> ActivateAsync(string key, CancellationToken ct = default)
         {
             key = key.Trim();
             var prior = _store.Load();
@@ -59,7 +59,7 @@ namespace renronix.Services
             if (id == null)
             {
                 var r = await _api.ActivateAsync(key, DeviceName(), ct);
-                if (r.Status != ActivateStatus.Ok) return r;
+                if (r.Status != ActivateStatus.Success) return r;
                 id = r.InstanceId;
             }
 
@@ -77,7 +77,7 @@ namespace renronix.Services
         }
 
         /// <summary>Start the light freemium trial. The Worker email store is best-effort only.</summary>
-        public async Task StartTrialAsync(string email, CancellationToken ct)
+        public async Task StartTrialAsync(string email, CancellationToken ct = default)
         {
             try { await _api.CaptureTrialEmailAsync(email, ct); }
             catch { /* trial never blocks on the network — email capture is non-essential */ }
@@ -100,7 +100,7 @@ namespace renronix.Services
         }
 
         /// <summary>Release this device's seat on Dodo and clear the local license.</summary>
-        public async Task<bool> DeactivateThisDeviceAsync(CancellationToken ct)
+        public async Task<bool> DeactivateThisDeviceAsync(CancellationToken ct = default)
         {
             var s = _store.Load();
             if (string.IsNullOrEmpty(s.LicenseKey) || string.IsNullOrEmpty(s.InstanceId)) return false;
@@ -115,12 +115,12 @@ namespace renronix.Services
         }
 
         // Manage-device support (key-based recovery, no account needed).
-        public System.Threading.Tasks.Task<LicenseInfo?> GetDevicesAsync(CancellationToken ct)
+        public System.Threading.Tasks.Task<LicenseInfo?> GetDevicesAsync(CancellationToken ct = default)
         {
             var s = _store.Load();
             return string.IsNullOrEmpty(s.LicenseKey) ? System.Threading.Tasks.Task.FromResult<LicenseInfo?>(null) : _api.GetLicenseInfoAsync(s.LicenseKey, ct);
         }
-        public async Task<bool> DeactivateDeviceAsync(string instanceId, CancellationToken ct)
+        public async Task<bool> DeactivateDeviceAsync(string instanceId, CancellationToken ct = default)
         {
             var s = _store.Load();
             return !string.IsNullOrEmpty(s.LicenseKey) && await _api.DeactivateAsync(s.LicenseKey, instanceId, ct);

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using renronix.Models;
-using renronix.Services.Db;
 
 namespace renronix.Services;
 

@@ -126,7 +126,7 @@ public partial class PreferencesViewModel : ViewModelBase
         // Blank or whitespace input is ignored silently; the status line is left unchanged.
         if (string.IsNullOrWhiteSpace(NewLicenseKey)) return;
         var result = await _license.ActivateAsync(NewLicenseKey.Trim());
-        if (result.Status == ActivationStatus.Activated)
+        if (result.Status == ActivateStatus.Success)
         {
             // The input is cleared only on success, so a rejected key stays for the user to
             // correct.
