@@ -135,3 +135,139 @@ public sealed class ChangeKindBrushConverter : IValueConverter
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();
 }
+
+/// <summary>Severity -> Palette foreground; "bg" returns the background tint.</summary>
+public sealed class SeverityBrushConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var sev = value is Severity s ? s : Severity.Info;
+        return parameter is "bg" ? Palette.Bg(sev) : Palette.Fg(sev);
+    }
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>HTTP status -> foreground by its band; 0 (not fetched) is secondary text.</summary>
+public sealed class StatusBrushConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is int code and > 0 ? Palette.Fg(Band.Status(code)) : Palette.TextSec;
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>True when the value is not null.</summary>
+public sealed class NullToBoolConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is not null;
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>True when a collection (or a count) has items; "inv" inverts.</summary>
+public sealed class HasItemsConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var has = value switch
+        {
+            int n                               => n > 0,
+            System.Collections.ICollection c    => c.Count > 0,
+            System.Collections.IEnumerable e    => e.GetEnumerator().MoveNext(),
+            _                                   => false,
+        };
+        return parameter is "inv" ? !has : has;
+    }
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Heading level -> left margin, 12 px per level below H1.</summary>
+public sealed class HeadingIndentConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => new Avalonia.Thickness(value is int level and > 1 ? (level - 1) * 12 : 0, 0, 0, 0);
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Percent (0-100) -> width on a track whose width is the parameter.</summary>
+public sealed class PercentToWidthConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var pct = value is int i ? i : value is double d ? d : 0;
+        var track = double.TryParse(parameter?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var t) ? t : 100;
+        return Math.Clamp(pct, 0, 100) * track / 100;
+    }
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Coverage percent -> solid bar colour, banded like a score.</summary>
+public sealed class CoverageBrushConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => Band.Score(value is int i ? i : 0) switch
+        {
+            Severity.Pass    => Palette.GoodSolid,
+            Severity.Warning => Palette.WarnSolid,
+            _                => Palette.CritSolid,
+        };
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Status bar kind -> foreground; "bg" returns the bar's tint.</summary>
+public sealed class StatusKindBrushConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var wantBg = parameter is "bg";
+        return value switch
+        {
+            ViewModels.StatusKind.Progress => wantBg ? Palette.AccentBg : Palette.Accent,
+            ViewModels.StatusKind.Success  => wantBg ? Palette.GoodBg : Palette.GoodFg,
+            ViewModels.StatusKind.Warning  => wantBg ? Palette.WarnBg : Palette.WarnFg,
+            _                              => wantBg ? Palette.Transparent : Palette.TextSec,
+        };
+    }
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>Expanded -> "▾", collapsed -> "▸".</summary>
+public sealed class ChevronGlyphConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is true ? "▾" : "▸";
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>An int? shown signed: "+3", "−2", "0"; null -> "—".</summary>
+public sealed class SignedIntConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is int n ? (n > 0 ? $"+{n}" : n < 0 ? $"−{-n}" : "0") : "—";
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
+
+/// <summary>
+/// Delta -> brush: positive good, negative bad, zero or null neutral. "invert" flips it, for counts
+/// where fewer is better.
+/// </summary>
+public sealed class DeltaBrushConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var n = value is int i ? i : 0;
+        if (parameter is "invert") n = -n;
+        return n > 0 ? Palette.GoodFg : n < 0 ? Palette.CritFg : Palette.TextSec;
+    }
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}

@@ -52,7 +52,7 @@ public sealed record SnapshotInfo(
     int AvgSeo,
     CrawlMode Mode = CrawlMode.Simple)
 {
-    public string Display => $"{SiteUrl} — {SavedAt.LocalDateTime:g}";
+    public string Label => $"{SiteUrl} — {SavedAt.LocalDateTime:g}";
     /// <summary>
     /// Mode is shown as "Deep" for Advanced and "Quick" for anything else, so a new CrawlMode value
     /// would display as "Quick".
