@@ -79,3 +79,47 @@ public sealed record McpCrawlResult(
     IReadOnlyList<McpPageResult> Rows,
     int ReturnedRows,
     int TotalRows);
+
+/// <summary>
+/// One crawled page in a crawl result.
+/// </summary>
+/// <param name="Url">Page URL.</param>
+/// <param name="StatusCode">HTTP status code.</param>
+/// <param name="ContentType">Response content type.</param>
+/// <param name="AeoScore">AEO score.</param>
+/// <param name="GeoScore">GEO score.</param>
+/// <param name="SeoScore">SEO score.</param>
+/// <param name="SchemaState">Detected Q&amp;A schema state.</param>
+/// <param name="Indexability">Indexability verdict.</param>
+/// <param name="BotAccess">AI-bot access verdict.</param>
+/// <param name="AnswerReady">Answer-readiness verdict.</param>
+/// <param name="WordCount">Words of main content.</param>
+/// <param name="Issues">The page's findings, most severe first.</param>
+public sealed record McpPageResult(
+    string Url,
+    int StatusCode,
+    string ContentType,
+    int AeoScore,
+    int GeoScore,
+    int SeoScore,
+    string SchemaState,
+    string Indexability,
+    string BotAccess,
+    string AnswerReady,
+    int WordCount,
+    IReadOnlyList<McpPageIssueResult> Issues);
+
+/// <summary>
+/// One finding on a page in a crawl result.
+/// </summary>
+/// <param name="Severity">Severity label.</param>
+/// <param name="Module">Module that raised it.</param>
+/// <param name="Category">Issue category.</param>
+/// <param name="Finding">What was found.</param>
+/// <param name="Fix">Suggested fix.</param>
+public sealed record McpPageIssueResult(
+    string Severity,
+    string Module,
+    string Category,
+    string Finding,
+    string Fix);
