@@ -19,6 +19,8 @@ public static class ProjectKey
                        ? uri.Host.ToLowerInvariant()   // Host is exactly the host component (no userinfo/path)
                        : null;
         if (host is null || host.Length == 0) return "unknown";
+        // An IP address has no registrable domain: it is a project of its own.
+        if (uri!.HostNameType is UriHostNameType.IPv4 or UriHostNameType.IPv6) return host;
 
         // Use PSL to find the registrable domain (eTLD+1).
         var rd = psl.GetRegistrableDomain(host);
