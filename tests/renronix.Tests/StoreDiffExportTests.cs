@@ -42,6 +42,7 @@ public class StoreDiffExportTests
         Assert.Equal(newest, store.List()[0].FilePath);
         var projects = store.ListProjects();
         Assert.Equal(new[] { "example.co.uk", "other.org" }, projects.Select(p => p.Domain));
+        Assert.Equal("127.0.0.1", ProjectKey.For("http://127.0.0.1:8080/a"));
         var s = projects[0].Summary;
         Assert.Equal((3, 60, Trend.Up, Trend.Down, Trend.Flat), (s.CrawlCount, s.AvgAeo, s.TrendAeo, s.TrendGeo, s.TrendSeo));
 
