@@ -29,6 +29,22 @@ namespace renronix.Views
             return button;
         }
 
+        // One link: the address button, its nofollow badge and its crawl status.
+        private Control BuildLinkRow()
+        {
+            var status = new TextBlock();
+            status.Classes.Add("num");
+            status.Bind(TextBlock.TextProperty, new Binding("Status"));
+            var row = new DockPanel();
+            row.Children.Add(status);
+            DockPanel.SetDock(status, Dock.Right);
+            var badge = BuildNofollowBadge();
+            row.Children.Add(badge);
+            DockPanel.SetDock(badge, Dock.Right);
+            row.Children.Add(BuildLinkButton());
+            return row;
+        }
+
         private Control BuildNofollowBadge()
         {
             var border = new Border();
@@ -40,7 +56,7 @@ namespace renronix.Views
             border.Margin = new Avalonia.Thickness(6.0, 2.0, 6.0, 2.0);
             border.HorizontalAlignment = HorizontalAlignment.Left;
             border.VerticalAlignment = VerticalAlignment.Center;
-            border.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("IsNofollow"));
+            border.Bind(Avalonia.Visual.IsVisibleProperty, new Binding("Nofollow"));
 
             var textBlock = new TextBlock();
             border.Child = textBlock;

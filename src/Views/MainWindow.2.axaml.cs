@@ -14,56 +14,13 @@ namespace renronix.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        // The hook is wired only if the DataContext is already the view model when the constructor
-        // runs. If it is assigned later, PickExecutableAsync stays unset.
-        if (DataContext is MainWindowViewModel vm)
-            vm.PickExecutableAsync = async () =>
-            {
-                var dlg = new OpenFileDialog
-                {
-                    Title = $"Select {vm.SelectedServer} game executable",
-                    AllowMultiple = false,
-                };
-                dlg.Filters.Add(new FileDialogFilter
-                {
-                    Name = "Game executable",
-                    Extensions = vm.SelectedServer is "crossfire" or "FreeCiv" or "NetHack" or "DoorKickers" or "Ys"
-                        ? new() { "exe" }
-                        : new() { "exe", "AppImage", "cmd" },
-                });
-                var res = await dlg.ShowAsync(this);
-                // Null means the dialog was cancelled or nothing was chosen. Only the first path
-                // is used.
-                return res?.Count > 0 ? res[0] : null;
-            };
-
-        PointerPressed += (_, e) =>
-        {
-            // The window-wide handler acts only on a double-click whose nearest Border ancestor
-            // carries a LiveLineData, and only in live mode.
-            if (e.ClickCount == 2
-                && e.Source is Avalonia.Visual v
-                && v.FindAncestorOfType<Border>() is { DataContext: LiveLineData line }
-                && DataContext is MainWindowViewModel { IsLiveMode: true } vm2)
-            {
-                // line.Index is used directly as an index into Screens, so it must be a valid
-                // position in that collection.
-                vm2.Adapter.SelectedScreen = vm2.Screens[line.Index];
-            }
-        };
-    }
-
     /// <summary>
     /// Recycling works because each row binds by property name and holds no per-item state.
     /// </summary>
     private FuncDataTemplate<object> FindingRowTemplate =>
         new((_, _) => BuildFindingRow(), supportsRecycling: true);
 
-    // One finding: severity badge, title and location, then message and suggested fix.
+    // One finding: severity badge, category and module, then finding and suggested fix.
     private Control BuildFindingRow()
     {
         // If the resource is missing, the severity bindings run without a converter.
@@ -100,13 +57,13 @@ public partial class MainWindow : Window
         {
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("Category"),
         });
         heading.Children.Add(new TextBlock
         {
             FontSize = 11,
             Foreground = this.FindResource("TextSec") as IBrush,
-            [!TextBlock.TextProperty] = new Binding("Location"),
+            [!TextBlock.TextProperty] = new Binding("Module"),
         });
         Grid.SetColumn(heading, 1);
 
@@ -139,7 +96,7 @@ public partial class MainWindow : Window
         {
             TextWrapping = TextWrapping.Wrap,
             Foreground = this.FindResource("TextPri") as IBrush,
-            [!TextBlock.TextProperty] = new Binding("Message"),
+            [!TextBlock.TextProperty] = new Binding("Finding"),
         });
         body.Children.Add(new Border
         {

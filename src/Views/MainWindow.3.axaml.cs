@@ -19,50 +19,13 @@ namespace renronix.Views;
 
 public partial class MainWindow : Window
 {
-    private MainWindowViewModel? _lastVm;
-
-    public MainWindow()
-    {
-        InitializeComponent();
-        // The log handler follows the DataContext, being detached from the previous view model
-        // before attaching to the new one. Without the detach, an old view model would keep this
-        // window alive and scroll it.
-        DataContextChanged += (_, _) =>
-        {
-            if (_lastVm is not null)
-                _lastVm.AnalysisLog.CollectionChanged -= OnLogChanged;
-
-            _lastVm = DataContext as MainWindowViewModel;
-
-            if (_lastVm is not null)
-                _lastVm.AnalysisLog.CollectionChanged += OnLogChanged;
-        };
-    }
-
-    private void OnLogChanged(object? s, NotifyCollectionChangedEventArgs e)
-    {
-        // Only appends scroll the log; removals, resets and moves leave the position alone.
-        if (e.Action != NotifyCollectionChangedAction.Add || LogList is null) return;
-        // The first added item is used, falling back to the log's last entry when the event
-        // carries no items.
-        var newest = e.NewItems?.Cast<AnalysisLogEntry>().FirstOrDefault() ?? _lastVm?.AnalysisLog.LastOrDefault();
-        LogList.ScrollIntoView(newest);
-    }
-
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
         // Enter starts an analysis only while the address box has focus, so Enter elsewhere keeps
         // its normal meaning.
         if (e.Key == Key.Enter && TargetUrlBox?.IsFocused == true)
-            ((MainWindowViewModel?)DataContext)?.AnalyzeCommand.Execute(null);
-    }
-
-    private async void OnNewTabClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel vm) return;
-        var picker = new NewTabPickerWindow { DataContext = vm };
-        await picker.ShowDialog(this);
+            ((MainWindowViewModel?)DataContext)?.StartCommand.Execute(null);
     }
 
     private void OnToggleProjectClick(object? sender, RoutedEventArgs e)
@@ -78,27 +41,8 @@ public partial class MainWindow : Window
         if (sender is not Button { DataContext: ProjectGroup group } btn) return;
         if (DataContext is not MainWindowViewModel vm) return;
 
-        var picker = new CompareSnapshotPickerWindow { DataContext = vm };
-        picker.PopulateWithSnapshots(group.Snapshots.Select(s => new CompareSnapshotItem(s)));
-        // The dialog needs a Window owner; if the button is not hosted in one, the picker is
-        // abandoned before it is shown.
-        if (btn.VisualRoot is not Window owner) return;
-        var host = new DraggableWindowHost(picker);
-        await host.ShowDialog(owner);
-
-        // Guid.Empty in either selection means the picker was dismissed or left incomplete, so no
-        // comparison is opened.
-        if (picker.SelectedBaselineId == Guid.Empty || picker.SelectedCurrentId == Guid.Empty)
-            return;
-        // Comparing a crawl with itself is skipped, since both sides would be the same snapshot.
-        if (picker.SelectedBaselineId == picker.SelectedCurrentId) return;
-
-        // The picked ids are resolved against this group's snapshots, so a stale id yields null
-        // and the comparison is dropped.
-        var baseline = group.Snapshots.FirstOrDefault(s => s.Id == picker.SelectedBaselineId);
-        var current  = group.Snapshots.FirstOrDefault(s => s.Id == picker.SelectedCurrentId);
-        if (baseline is not null && current is not null)
-            await vm.OpenCompareTabAsync(baseline, current);
+        // The view model preselects the project's two newest crawls.
+        new CompareWindow { DataContext = new CompareViewModel(null, group.Domain) }.Show(this);
     }
 
     private async void OnDeleteProjectClick(object? sender, RoutedEventArgs e)
@@ -108,7 +52,7 @@ public partial class MainWindow : Window
 
         // The button's own window is preferred as owner, so the dialog centres over whichever
         // window hosts the list; otherwise it falls back to this window.
-        var owner = btn.VisualRoot as Window ?? this;
+        var owner = TopLevel.GetTopLevel(btn) as Window ?? this;
 
         var msgBox = new Window
         {
@@ -127,8 +71,8 @@ public partial class MainWindow : Window
                     {
                         // The plural suffix is dropped only for exactly one crawl, so zero reads
                         // as "0 crawls".
-                        Text         = $"Delete project '{group.Domain}' and all {group.Snapshots.Count} " +
-                                       $"crawl{(group.Snapshots.Count == 1 ? "" : "s")}? This cannot be undone.",
+                        Text         = $"Delete project '{group.Domain}' and all {group.Crawls.Count} " +
+                                       $"crawl{(group.Crawls.Count == 1 ? "" : "s")}? This cannot be undone.",
                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                     },
                     new Avalonia.Controls.StackPanel
@@ -168,7 +112,7 @@ public partial class MainWindow : Window
         var confirmed = await msgBox.ShowDialog<bool>(owner);
         if (!confirmed) return;
 
-        await vm.DeleteProjectAsync(group);
+        vm.DeleteProjectCommand.Execute(group.Domain);
     }
 
     /// <summary>
@@ -205,7 +149,7 @@ public partial class MainWindow : Window
             FontSize     = 11,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding(nameof(ProjectGroup.SummaryLine)));
 
         var titlePanel = new StackPanel
         {
@@ -224,7 +168,7 @@ public partial class MainWindow : Window
         ToolTip.SetTip(recrawlBtn, "Crawl this domain again");
         // The row's DataContext is the group, so the command is taken from the window's view
         // model, with the domain passed as its parameter.
-        recrawlBtn.Bind(Button.CommandProperty, new Binding("DataContext.RecrawlCommand")
+        recrawlBtn.Bind(Button.CommandProperty, new Binding("DataContext.ReCrawlProjectCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
         });
@@ -277,7 +221,7 @@ public partial class MainWindow : Window
         {
             ItemTemplate = CreateSnapshotTemplate(),
         };
-        snapshotList.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(ProjectGroup.Snapshots)));
+        snapshotList.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(ProjectGroup.Crawls)));
         // The crawl list stays bound while collapsed and is only hidden.
         snapshotList.Bind(Visual.IsVisibleProperty, new Binding(nameof(ProjectGroup.IsExpanded)));
 

@@ -1,10 +1,14 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using renronix.Models;
+using renronix.ViewModels;
 
 namespace renronix.Views;
 
@@ -75,6 +79,15 @@ public partial class MainWindow
         return border;
     }
 
+    private FuncDataTemplate<SnapshotInfo> CreateSnapshotTemplate() => new((_, _) => BuildSnapshotRow());
+
+    private async void OnDeleteSnapshotClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { DataContext: SnapshotInfo info } || DataContext is not MainWindowViewModel vm) return;
+        if (await ConfirmDialog.ShowAsync(this, "Delete saved crawl", $"Delete the crawl {info.Label}? This cannot be undone.", "Delete"))
+            vm.DeleteSnapshotCommand.Execute(info);
+    }
+
     /// <summary>
     /// Plain text row showing the item itself.
     /// </summary>
@@ -89,7 +102,7 @@ public partial class MainWindow
     /// <summary>
     /// Row for one finding: its name and a count badge coloured by severity.
     /// </summary>
-    private Control BuildFindingRow()
+    private Control BuildIssueStatRow()
     {
         var grid = new Grid
         {
@@ -99,7 +112,7 @@ public partial class MainWindow
 
         var name = new TextBlock();
         Grid.SetColumn(name, 0);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
         name.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(name);
 

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
   }
 
   /// <summary>
-  /// The row's left margin comes from HeadingDepth through the "HeadingIndent" converter, so deeper
+  /// The row's left margin comes from Level through the "HeadingIndent" converter, so deeper
   /// headings sit further right.
   /// </summary>
   private Control BuildHeadingRow()
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     StackPanel stackPanel = new StackPanel();
     stackPanel.Orientation = Orientation.Horizontal;
     stackPanel.Spacing = 8.0;
-    stackPanel.Bind(Layoutable.MarginProperty, new Binding("HeadingDepth")
+    stackPanel.Bind(Layoutable.MarginProperty, new Binding("Level")
     {
       Converter = (IValueConverter) this.FindResource("HeadingIndent")
     });
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     TextBlock levelText = new TextBlock();
     badge.Child = levelText;
     // StringFormat turns a depth of 2 into "H2".
-    levelText.Bind(TextBlock.TextProperty, new Binding("HeadingDepth")
+    levelText.Bind(TextBlock.TextProperty, new Binding("Level")
     {
       StringFormat = "H{0}"
     });
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
     levelText.Foreground = (IBrush) this.FindResource("Accent");
     TextBlock headingText = new TextBlock();
     stackPanel.Children.Add(headingText);
-    headingText.Bind(TextBlock.TextProperty, new Binding("HeadingText"));
+    headingText.Bind(TextBlock.TextProperty, new Binding("Text"));
     // Only the heading text wraps; the badge keeps its fixed 16-unit height.
     headingText.TextWrapping = TextWrapping.Wrap;
     headingText.Foreground = (IBrush) this.FindResource("TextPri");

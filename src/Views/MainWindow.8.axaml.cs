@@ -60,13 +60,31 @@ private Control BuildMissingBadge() =>
         Margin = new Thickness(6, 2, 6, 2),
         HorizontalAlignment = HorizontalAlignment.Left,
         VerticalAlignment = VerticalAlignment.Center,
-        [!Visual.IsVisibleProperty] = new Binding("IsMissing"),
+        [!Visual.IsVisibleProperty] = new Binding("MissingAlt"),
         Child = new TextBlock
         {
             Text = "missing",
             FontSize = 10,
             Foreground = (IBrush)Application.Current!.Resources["CritFg"]!,
             FontFamily = (FontFamily)Application.Current!.Resources["Mono"]!
+        }
+    };
+
+private Control BuildImageRow() =>
+    new StackPanel
+    {
+        Orientation = Orientation.Horizontal,
+        Children =
+        {
+            BuildMissingBadge(),
+            new TextBlock { VerticalAlignment = VerticalAlignment.Center, [!TextBlock.TextProperty] = new Binding("Src") },
+            new TextBlock
+            {
+                Margin = new Thickness(10, 0, 0, 0),
+                VerticalAlignment = VerticalAlignment.Center,
+                Foreground = (IBrush)Application.Current!.Resources["TextSec"]!,
+                [!TextBlock.TextProperty] = new Binding("Alt")
+            }
         }
     };
 
@@ -94,15 +112,15 @@ private Control BuildAudit(List<LighthouseAudit> items) =>
             {
                 new TextBlock
                 {
-                    // The text and its colour both bind to AuditText. The Score converter turns
+                    // The text and its colour both bind to Score. The Score converter turns
                     // the same score text into a brush, so the number and its colour always agree.
                     // The Score, HasItems and Mono keys must be present in the application
                     // resources, because each lookup is forced non-null.
-                    [!TextBlock.TextProperty] = new Binding("AuditText"),
+                    [!TextBlock.TextProperty] = new Binding("Score"),
                     FontSize = 30,
                     FontWeight = FontWeight.SemiBold,
                     FontFamily = (FontFamily)Application.Current!.Resources["Mono"]!,
-                    [!TextBlock.ForegroundProperty] = new Binding("AuditText")
+                    [!TextBlock.ForegroundProperty] = new Binding("Score")
                     {
                         Converter = (IValueConverter)Application.Current!.Resources["Score"]!
                     }
@@ -113,7 +131,7 @@ private Control BuildAudit(List<LighthouseAudit> items) =>
                     Classes = { "emptytab" },
                     Margin = new Thickness(0),
                     Text = "No issues found in this category.",
-                    [!Visual.IsVisibleProperty] = new Binding("HasFindings")
+                    [!Visual.IsVisibleProperty] = new Binding("Audits")
                     {
                         Converter = (IValueConverter)Application.Current!.Resources["HasItems"]!,
                         ConverterParameter = "inv"
@@ -122,14 +140,35 @@ private Control BuildAudit(List<LighthouseAudit> items) =>
 
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("HasFindings"),
-                    [!Visual.IsVisibleProperty] = new Binding("HasFindings")
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Audits"),
+                    [!Visual.IsVisibleProperty] = new Binding("Audits")
                     {
                         Converter = (IValueConverter)Application.Current!.Resources["HasItems"]!
                     },
 
                     ItemTemplate = new FuncDataTemplate<LighthouseAudit>((_, _) => BuildAuditRow())
                 }
+            }
+        }
+    };
+
+private Control BuildAuditRow() =>
+    new StackPanel
+    {
+        Spacing = 2,
+        Children =
+        {
+            new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("Title") },
+            new TextBlock
+            {
+                FontFamily = (FontFamily)Application.Current!.Resources["Mono"]!,
+                [!TextBlock.TextProperty] = new Binding("DisplayValue")
+            },
+            new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = (IBrush)Application.Current!.Resources["TextSec"]!,
+                [!TextBlock.TextProperty] = new Binding("Description")
             }
         }
     };
