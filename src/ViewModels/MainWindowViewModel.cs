@@ -365,7 +365,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             var failed = false;
             try { await _engine.RunAsync(start, settings, pause, token); }
-            catch (Exception ex)
+            catch (Exception ex) when (!token.IsCancellationRequested)
             {
                 failed = true;
                 _post(() => ErrorText = "Crawl failed: " + ex.Message);
