@@ -16,7 +16,7 @@ public sealed class AppSettingsStore
     public AppSettingsStore(string? baseDir = null)
     {
         string dir = baseDir ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "renronix", "settings");
         _path = Path.Combine(dir, "app.json");
     }

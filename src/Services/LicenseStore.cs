@@ -13,7 +13,7 @@ namespace renronix.Services
         // %APPDATA%\renronix\license\ by default; tests inject a temp dir.
         public LicenseStore(string? baseDir = null)
         {
-            var dir = baseDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "renronix", "license");
+            var dir = baseDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "renronix", "license");
             _path = Path.Combine(dir, "license.json");
         }
 

@@ -16,7 +16,7 @@ public sealed class ProjectStore
     public ProjectStore(string? baseDir = null)
     {
         var dir = baseDir ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "renronix");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "renronix");
         _root = Path.Combine(dir, "projects");
         _legacyHistory = Path.Combine(dir, "history");
     }

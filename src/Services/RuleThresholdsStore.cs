@@ -12,7 +12,7 @@ public sealed class RuleThresholdsStore
     public RuleThresholdsStore(string? baseDir = null)
     {
         var dir = baseDir ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "renronix", "settings");
         _path = Path.Combine(dir, "rules.json");
     }
