@@ -25,8 +25,8 @@ namespace renronix.Services
         public LicenseApiService(HttpClient client = null, string dodoBaseUrl = null, string workerBaseUrl = null)
         {
             _client = client ?? Shared;
-            _dodo = (dodoBaseUrl ?? DefaultDodoBase).TrimEnd('/');
-            _worker = (workerBaseUrl ?? DefaultWorkerBase).TrimEnd('/');
+            _dodo = (dodoBaseUrl ?? Environment.GetEnvironmentVariable("RENRONIX_LICENSE_API") ?? DefaultDodoBase).TrimEnd('/');
+            _worker = (workerBaseUrl ?? Environment.GetEnvironmentVariable("RENRONIX_LICENSE_WORKER") ?? DefaultWorkerBase).TrimEnd('/');
         }
 
         public async Task<ActivateResult> ActivateAsync(string key, string deviceName, CancellationToken ct)
