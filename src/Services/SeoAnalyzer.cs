@@ -57,7 +57,7 @@ public static class SeoAnalyzer
             Add("seo.canonical", 0, 10);
             AddIssue(Severity.Warning, "Canonical", "No canonical link.", "Add <link rel=\"canonical\"> with the page's absolute preferred URL.");
         }
-        else if (!Uri.TryCreate(canonicalRaw, UriKind.Absolute, out var canonicalUri))
+        else if (!Uri.TryCreate(canonicalRaw, UriKind.Absolute, out var canonicalUri) || canonicalUri.IsFile)
         {
             Add("seo.canonical", 5, 10);
             AddIssue(Severity.Warning, "Canonical", "Canonical href is not an absolute URL.", "Use an absolute https URL in the canonical link.");

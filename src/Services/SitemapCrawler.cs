@@ -35,7 +35,7 @@ public sealed class SitemapCrawler
 
         foreach (var raw in robotsSitemaps)
         {
-            if (Uri.TryCreate(raw.Trim(), UriKind.Absolute, out var sitemapUri)) Enqueue(sitemapUri);
+            if (Uri.TryCreate(raw.Trim(), UriKind.Absolute, out var sitemapUri) && !sitemapUri.IsFile) Enqueue(sitemapUri);
         }
 
         // The relative path "/sitemap.xml" resolves against the root of _start's host.

@@ -62,7 +62,7 @@ public static class SitemapParser
     private static bool TryLoc(XElement el, out Uri uri)
     {
         var loc = LocalValue(el, "loc");
-        if (loc != null && Uri.TryCreate(loc.Trim(), UriKind.Absolute, out var u))
+        if (loc != null && Uri.TryCreate(loc.Trim(), UriKind.Absolute, out var u) && !u.IsFile)
         {
             uri = u;
             return true;
