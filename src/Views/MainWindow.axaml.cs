@@ -6,6 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using renronix.Converters;
 using renronix.Models;
 using renronix.Services;
@@ -60,6 +61,18 @@ public partial class MainWindow : Window
         vm.PropertyChanged += (_, a) =>
         {
             if (a.PropertyName == nameof(MainWindowViewModel.ActiveColumns)) ShowActiveColumns(vm);
+        };
+        // Rows is rebuilt from the same PageRow objects, whose issues may have grown meanwhile; a row
+        // container handed its old item back keeps its old cells, so each container is bound anew.
+        vm.Rows.CollectionChanged += (_, a) =>
+        {
+            if (a.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Reset) return;
+            foreach (var row in RowsGrid.GetVisualDescendants().OfType<DataGridRow>())
+            {
+                var item = row.DataContext;
+                row.DataContext = null;
+                row.DataContext = item;
+            }
         };
     }
 

@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using renronix.Models;
 using renronix.Services;
 using renronix.ViewModels;
 using renronix.Views;
@@ -13,9 +14,12 @@ namespace renronix.Tests;
 
 public class MainWindowTests
 {
-    private static (MainWindow, MainWindowViewModel) CrawledWindow(TempDir tmp, TestSite site)
+    /// <summary>A crawled window; the sitemap leaves out /a, so /a gets its finding when the crawl completes.</summary>
+    private static (MainWindow, MainWindowViewModel) CrawledWindow(TempDir tmp, TestSite site, string? selectOnArrival = null)
     {
-        site.Pages["/robots.txt"] = new("User-agent: *\nAllow: /", "text/plain");
+        site.Pages["/robots.txt"] = new($"User-agent: *\nAllow: /\nSitemap: {site.Root}sitemap.xml", "text/plain");
+        site.Pages["/sitemap.xml"] = new("<?xml version=\"1.0\"?><urlset xmlns=\"http://www.sitemaps.org/schemas/sitemap/0.9\">" +
+            $"<url><loc>{site.Root}</loc></url></urlset>", "application/xml");
         site.Pages["/"] = new(TestSite.Html("Home", "<h1>Welcome</h1><h2>More</h2><p>Text.</p><a href=\"/a\">A</a>" +
             "<a href=\"http://localhost:1/x\" rel=\"nofollow\">Out</a><img src=\"/i.png\">" +
             "<script type=\"application/ld+json\">{\"@context\":\"https://schema.org\",\"@type\":\"Organization\",\"name\":\"T\"}</script>"));
@@ -24,6 +28,10 @@ public class MainWindowTests
             new RuleThresholdsStore(tmp.Sub("settings")), new AppSettingsStore(tmp.Sub("settings"))) { Url = site.Root };
         var window = new MainWindow { DataContext = vm };
         window.Show();
+        vm.Rows.CollectionChanged += (_, a) =>
+        {
+            if (a.NewItems?.OfType<PageRow>().FirstOrDefault(r => r.Url == selectOnArrival) is { } row) vm.SelectedRow = row;
+        };
         vm.StartSimpleCommand.Execute(null);
         var sw = Stopwatch.StartNew();
         while (vm.IsCrawling)
@@ -46,7 +54,8 @@ public class MainWindowTests
     {
         using var tmp = new TempDir();
         using var site = new TestSite();
-        var (window, vm) = CrawledWindow(tmp, site);
+        var (window, vm) = CrawledWindow(tmp, site, selectOnArrival: site.Root + "a");
+        window.UpdateLayout();
 
         foreach (var key in new[] { "Sev", "Count", "HeadingIndent", "ChevronGlyph", "PctWidth", "Cover", "Mono", "TextSec",
                      "TextPri", "Accent", "AccentBg", "AccentDeep", "AccentEdge", "Hairline", "Chrome", "Chrome2",
@@ -55,6 +64,13 @@ public class MainWindowTests
 
         var grid = Named<DataGrid>(window, "RowsGrid");
         string[] Visible() => grid.Columns.Where(c => c.IsVisible).Select(c => (string)c.Tag!).ToArray();
+        // /a, selected while crawled, gets its Sitemap finding at completion: its cell and the detail show it.
+        var late = vm.SelectedRow!;
+        Assert.Equal(site.Root + "a", late.Url);
+        var lateRow = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.DataContext == late);
+        var issuesCell = grid.Columns.Single(c => (string)c.Tag! == "Issues").GetCellContent(lateRow)!;
+        Assert.Equal(late.IssueCount.ToString(), Texts(issuesCell).Single());
+        Assert.Contains(Assert.Single(late.Issues, i => i.Category == "Sitemap").Finding, Texts(window));
         Assert.Equal(3, vm.Rows.Count);
         Assert.Equal(["Url", "Status", "AEO", "GEO", "SEO", "Schema", "Issues"], Visible());
         vm.SelectedTabIndex = 3;
