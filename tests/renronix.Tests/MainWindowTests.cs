@@ -96,6 +96,36 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void A_closed_windows_size_and_position_come_back_and_a_position_off_every_screen_is_centred()
+    {
+        using var tmp = new TempDir();
+        var settings = new AppSettingsStore(tmp.Sub("settings"));
+        MainWindow Open() => new()
+        {
+            DataContext = new MainWindowViewModel(new CrawlEngine(), null, new ProjectStore(tmp.Path),
+                new RuleThresholdsStore(tmp.Sub("settings")), settings),
+        };
+
+        var first = Open();
+        first.Show();
+        (first.Width, first.Height, first.Position) = (1200, 700, new PixelPoint(40, 30));
+        Dispatcher.UIThread.RunJobs();
+        first.Close();
+        var second = Open();
+        second.Show();
+        Assert.Equal((1200d, 700d, new PixelPoint(40, 30)), (second.Width, second.Height, second.Position));
+
+        second.Position = new PixelPoint(-5000, -5000);
+        second.Close();
+        var third = Open();
+        third.Show();
+        var screen = third.Screens.Primary!;
+        Assert.Equal(WindowPlacement.Center(screen.WorkingArea, (int)(1200 * screen.Scaling), (int)(700 * screen.Scaling)),
+            third.Position);
+        third.Close();
+    }
+
+    [AvaloniaFact]
     public void Project_buttons_reach_their_commands_and_deletes_ask_first()
     {
         using var tmp = new TempDir();
