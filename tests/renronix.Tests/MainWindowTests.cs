@@ -55,7 +55,6 @@ public class MainWindowTests
         using var tmp = new TempDir();
         using var site = new TestSite();
         var (window, vm) = CrawledWindow(tmp, site, selectOnArrival: site.Root + "a");
-        window.UpdateLayout();
 
         foreach (var key in new[] { "Sev", "Count", "HeadingIndent", "ChevronGlyph", "PctWidth", "Cover", "Mono", "TextSec",
                      "TextPri", "Accent", "AccentBg", "AccentDeep", "AccentEdge", "Hairline", "Chrome", "Chrome2",
