@@ -374,6 +374,9 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 _post(() =>
                 {
+                    // A run that Clear or a loaded crawl cancelled may end after a new Start; the
+                    // new run's state is left alone.
+                    if (_cts?.Token != token) return;
                     IsCrawling = false;
                     // The completion handler may already have shown a richer status (sitemap and
                     // orphan counts). Cancelled and failed runs keep the status that Stop or the
@@ -514,18 +517,18 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (_pendingPartial is null) return;
         // The recovered copy is saved as a normal History entry before the recovery file is
-        // removed. If saving fails, the rows are still shown.
+        // removed. If saving fails, the rows are still shown and the recovery file is kept.
         var snap = _pendingPartial with { IsPartial = false };
         try
         {
             _store.Save(snap);
+            _store.ClearPartial();
             RefreshHistory();
         }
         catch
         {
             ErrorText = "Could not save the recovered crawl to History.";
         }
-        _store.ClearPartial();
         _pendingPartial = null;
         HasRecoverablePartial = false;
         LoadSnapshotData(snap, $"Recovered interrupted crawl — {snap.Rows.Count:N0} URLs (partial; completion-time checks like orphans were not re-run).");
@@ -847,11 +850,12 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>Shared end-of-crawl step for Completion and Stop: saves the finished crawl to History
-    /// (an aborted crawl that found zero pages isn't worth saving), then removes the recovery file.</summary>
+    /// (an aborted crawl that found zero pages isn't worth saving), then removes the recovery file
+    /// unless that save failed.</summary>
     private void PromoteAndClearPartial()
     {
         // A crawl with zero rows, or one that is just a loaded snapshot, is not saved. The
-        // recovery file is removed either way.
+        // recovery file is removed either way, unless saving failed.
         if (_revealed.Count > 0 && !ViewingSaved)
         {
             try
@@ -862,6 +866,7 @@ public partial class MainWindowViewModel : ViewModelBase
             catch
             {
                 ErrorText = "Could not save this crawl to History.";
+                return;
             }
         }
         _store.ClearPartial();

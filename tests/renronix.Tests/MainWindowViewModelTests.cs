@@ -138,6 +138,30 @@ public class MainWindowViewModelTests
     }
 
     [Fact]
+    public async Task ClearMidCrawl_ThenANewCrawl_StaysRunningUntilItsOwnEnd()
+    {
+        using var tmp = new TempDir();
+        using var site = Site(("/", "Home", "<a href=\"/a\">A</a>"), ("/a", "A", "<p>Page.</p>"));
+        var engine = new CrawlEngine();
+        var vm = Vm(tmp, site, engine);
+        var restarted = false;
+        var completed = new TaskCompletionSource<bool>();
+        engine.PageCompleted += _ =>
+        {
+            if (restarted) return;
+            restarted = true;
+            vm.ClearCommand.Execute(null);
+            vm.StartSimpleCommand.Execute(null);
+        };
+        engine.CrawlCompleted += _ => completed.TrySetResult(vm.IsCrawling);
+
+        await Crawl(vm);
+
+        Assert.True(await completed.Task.WaitAsync(TimeSpan.FromSeconds(60)), "the first run's end stopped the second");
+        Assert.Equal(3, Assert.Single(vm.History).PageCount);
+    }
+
+    [Fact]
     public async Task AutosavedPartial_IsOfferedAtStart_AndDiscardedOrReopened()
     {
         using var tmp = new TempDir();
@@ -158,6 +182,11 @@ public class MainWindowViewModelTests
         Assert.False(Vm(tmp, site).HasRecoverablePartial);
 
         store.SavePartial(partial);
+        var blocker = Path.Combine(tmp.Path, "projects", "127.0.0.1");
+        File.WriteAllText(blocker, "");   // History can't be written: the recovery file stays
+        Vm(tmp, site).ReopenPartialCommand.Execute(null);
+        Assert.True(store.HasPartial);
+        File.Delete(blocker);
         vm = Vm(tmp, site);
         vm.ReopenPartialCommand.Execute(null);
         Assert.Equal(partial.Rows.Select(r => r.Url), vm.Rows.Select(r => r.Url));
