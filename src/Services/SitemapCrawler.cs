@@ -51,9 +51,11 @@ public sealed class SitemapCrawler
             if (status != 200 || body is null) continue;
             docs++;
 
-            // Decompress may throw for oversized gzip content, and that exception is not caught
-            // here.
-            var parsed = SitemapParser.Parse(Decompress(body));
+            // A corrupt or oversized gzip sitemap is skipped; the other sitemaps still count.
+            string xml;
+            try { xml = Decompress(body); }
+            catch (InvalidDataException) { continue; }
+            var parsed = SitemapParser.Parse(xml);
             // The urlset flag is set from any parsed pages, even if all of them are off-host.
             if (parsed.Pages.Count > 0) anyUrlset = true;
             foreach (var child in parsed.ChildSitemaps) Enqueue(child);
