@@ -68,7 +68,7 @@ public sealed class PageParser
             try
             {
                 using var json = JsonDocument.Parse(raw);
-                // Collect every "@type" string and date-field present anywhere in the doc.
+                // Collect every "@type" string and date field of the top-level objects and @graph.
                 var types = new List<string>();
                 var fields = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var dates = new List<string>();
