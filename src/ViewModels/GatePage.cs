@@ -11,11 +11,3 @@ public enum GatePage
     Revoked,
     OfflineStale
 }
-
-public enum StatusKind
-{
-    Idle,
-    Progress,
-    Success,
-    Warning
-}

@@ -1,0 +1,9 @@
+namespace renronix.ViewModels;
+
+public enum StatusKind
+{
+    Idle,
+    Progress,
+    Success,
+    Warning
+}
