@@ -100,7 +100,7 @@ private Control BuildValueCell() =>
 // -----------------------------
 // Audit tab builder
 // -----------------------------
-private Control BuildAudit(List<LighthouseAudit> items) =>
+private Control BuildAuditTab(List<LighthouseAudit> items) =>
     new ScrollViewer
     {
         HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,

@@ -9,32 +9,32 @@ using Avalonia.Media;
 
 namespace renronix.Views
 {
-    public partial class MainWindow : global::Avalonia.Controls.Window
+    public partial class MainWindow : Window
     {
-        private partial class XamlClosure_6
+        private partial class SeverityCellTemplates
         {
-            public static object Build_27(global::System.IServiceProvider _)
+            public static object BuildLevelCell1(IServiceProvider serviceProvider)
             {
-                return BuildSeverityCell(_, "Level1", "Value1", "num", false);
+                return BuildSeverityCell(serviceProvider, "Level1", "Value1", "num", false);
             }
 
-            public static object Build_28(global::System.IServiceProvider _)
+            public static object BuildLevelCell2(IServiceProvider serviceProvider)
             {
                 // Only this value column is centred.
-                return BuildSeverityCell(_, "Level2", "Value2", "cell", true);
+                return BuildSeverityCell(serviceProvider, "Level2", "Value2", "cell", true);
             }
 
-            public static object Build_29(global::System.IServiceProvider _)
+            public static object BuildLevelCell3(IServiceProvider serviceProvider)
             {
-                return BuildSeverityCell(_, "Level3", "Value3", "num", false);
+                return BuildSeverityCell(serviceProvider, "Level3", "Value3", "num", false);
             }
 
-            public static object Build_30(global::System.IServiceProvider _)
+            public static object BuildLevelCell4(IServiceProvider serviceProvider)
             {
-                return BuildSeverityCell(_, "Level4", "Value4", "cell", false);
+                return BuildSeverityCell(serviceProvider, "Level4", "Value4", "cell", false);
             }
 
-            public static object Build_31(global::System.IServiceProvider _)
+            public static object BuildIndexCell(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
                 text.Classes.Add("num");
@@ -42,7 +42,7 @@ namespace renronix.Views
                 // The 6-unit right margin keeps the right-aligned counter off the column edge.
                 text.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
                 text.HorizontalAlignment = HorizontalAlignment.Right;
-                object foreground = new StaticResourceExtension("TextSec").ProvideValue(_);
+                object foreground = new StaticResourceExtension("TextSec").ProvideValue(serviceProvider);
                 // The text colour is set only when "TextSec" resolves to a brush; otherwise the
                 // inherited colour stays.
                 if (foreground is IBrush brush)

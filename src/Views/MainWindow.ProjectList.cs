@@ -38,8 +38,8 @@ public partial class MainWindow : Window
 
     private async void OnCompareProjectClick(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: ProjectGroup group } btn) return;
-        if (DataContext is not MainWindowViewModel vm) return;
+        if (sender is not Button { DataContext: ProjectGroup group }) return;
+        if (DataContext is not MainWindowViewModel) return;
 
         // The view model preselects the project's two newest crawls.
         new CompareWindow { DataContext = new CompareViewModel(null, group.Domain) }.Show(this);

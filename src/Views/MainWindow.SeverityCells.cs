@@ -8,24 +8,24 @@ namespace renronix.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_6
+    private partial class SeverityCellTemplates
     {
-        public static object Build_23(IServiceProvider serviceProvider)
+        public static object BuildSeverityCellA(IServiceProvider serviceProvider)
         {
             return BuildSeverityCell(serviceProvider, "SeverityA", "ValueA", "num");
         }
 
-        public static object Build_24(IServiceProvider serviceProvider)
+        public static object BuildSeverityCellB(IServiceProvider serviceProvider)
         {
             return BuildSeverityCell(serviceProvider, "SeverityB", "ValueB", "num");
         }
 
-        public static object Build_25(IServiceProvider serviceProvider)
+        public static object BuildSeverityCellC(IServiceProvider serviceProvider)
         {
             return BuildSeverityCell(serviceProvider, "SeverityC", "ValueC", "num");
         }
 
-        public static object Build_26(IServiceProvider serviceProvider)
+        public static object BuildSeverityCellD(IServiceProvider serviceProvider)
         {
             // This column binds TextD with the "cell" class, where the other three use "num".
             return BuildSeverityCell(serviceProvider, "SeverityD", "TextD", "cell");

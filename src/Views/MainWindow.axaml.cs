@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         // Runs before InitializeComponent, so the markup's StaticResource lookups find the converters.
         AddConverterResources();
         InitializeComponent();
-        DataContextChanged += OnAttached;
+        DataContextChanged += OnViewModelAssigned;
         ProjectList.ItemTemplate = CreateProjectGroupTemplate();
         TopIssuesList.ItemTemplate = new FuncDataTemplate<IssueStat>((_, _) => BuildIssueStatRow());
         CoverageList.ItemTemplate = new FuncDataTemplate<CoverageStat>((_, _) => BuildCoverageRow());
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         ExternalLinksList.ItemTemplate = new FuncDataTemplate<LinkItem>((_, _) => BuildLinkRow());
         HeadingsList.ItemTemplate = new FuncDataTemplate<PageHeading>((_, _) => BuildHeadingRow());
         ImagesList.ItemTemplate = new FuncDataTemplate<PageImage>((_, _) => BuildImageRow());
-        LighthouseTabs.ContentTemplate = new FuncDataTemplate<LighthouseCategory>((c, _) => BuildAudit([.. c.Audits]));
+        LighthouseTabs.ContentTemplate = new FuncDataTemplate<LighthouseCategory>((c, _) => BuildAuditTab([.. c.Audits]));
         PreferencesButton.Click += (_, _) => TriggerPreferences();
         CompareButton.Click += (_, _) => TriggerCompare();
         ExportButton.Click += (_, _) => TriggerExport();
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     /// Restores the saved size and position (centred when the saved corner is off every screen),
     /// follows the tab's columns, and saves the placement and stops a crawl when the window closes.
     /// </summary>
-    private void OnAttached(object? sender, EventArgs e)
+    private void OnViewModelAssigned(object? sender, EventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm) return;
         if (vm.SavedWindowWidth is int w && vm.SavedWindowHeight is int h) { Width = w; Height = h; }
