@@ -19,7 +19,7 @@ public sealed record Scores(int Aeo, int Geo, int Citability, string AnswerReady
 
 internal static class Band
 {
-    /// <summary>Score health banding: non-negative integer -> P/W/C per CONTEXT.md (80-100 / 60-79 / 0-59).</summary>
+    /// <summary>Score health banding: non-negative integer -> P/W/C (80-100 / 60-79 / 0-59).</summary>
     public static Severity Score(int s) => s >= 80 ? Severity.Pass : s >= 60 ? Severity.Warning : Severity.Critical;
 
     /// <summary>HTTP status-code banding; a status is categorical, never scored.</summary>

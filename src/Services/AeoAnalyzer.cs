@@ -102,7 +102,7 @@ public static class AeoAnalyzer
         // 8. Conciseness (0-5): snippet-ready direct answers prefer short sentences.
         if (page.WordCount == 0)
         {
-            // W46: do not award the 5 points when there is nothing to evaluate
+            // Do not award the 5 points when there is nothing to evaluate
             // (an empty/invalid page would otherwise looks fine on snippets it can't even produce).
             Add(ScoreKind.Aeo, "aeo.conciseness", 0, 5);
             Warn("Conciseness", "No visible text to evaluate.", "Add substantive on-page text.");

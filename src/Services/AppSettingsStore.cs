@@ -6,7 +6,7 @@ using renronix.Models;
 namespace renronix.Services;
 
 /// <summary>
-/// Load/save JSON in the platform user-config dir (like AiSettingsStore). Never
+/// Load/save JSON in the platform user-config dir (like RuleThresholdsStore). Never
 /// throws: missing/corrupt/version-mismatched settings -> in-memory defaults.
 /// </summary>
 public sealed class AppSettingsStore
@@ -47,6 +47,6 @@ public sealed class AppSettingsStore
             // Overwrites the whole file each time; indentation keeps it hand-editable.
             File.WriteAllText(_path, JsonSerializer.Serialize(s, WriteOpts));
         }
-        catch { /* W12: never throw — a read-only config dir must not crash startup/save */ }
+        catch { /* never throw — a read-only config dir must not crash startup/save */ }
     }
 }

@@ -11,7 +11,7 @@ public static class BrowserLauncher
     {
         // The scheme check below limits the shell to http and https only.
         if (string.IsNullOrWhiteSpace(url)) return;
-        // W53: only ever hand a normal web URL to the shell — never a file:// or other scheme.
+        // Only ever hand a normal web URL to the shell — never a file:// or other scheme.
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u) ||
             (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps)) return;
         try

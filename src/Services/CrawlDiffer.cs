@@ -13,7 +13,7 @@ namespace renronix.Services;
 public static class CrawlDiffer
 {
     /// <summary>
-    /// W.1: the persisted PageRow.Key uses UrlNormalizer.Key, but BuildDict must re-derive
+    /// The persisted PageRow.Key uses UrlNormalizer.Key, but BuildDict must re-derive
     /// the exact-match key the SAME way. Recompute UrlNormalizer.Key(parsedUrl)
     /// from PageRow.Url (UrlNormalizer.Key takes a Uri, NOT a string), falling
     /// back to the stored Key if the URL doesn't parse.
@@ -24,9 +24,9 @@ public static class CrawlDiffer
             : r.Key;
 
     /// <summary>
-    /// W.1: dedup by score. Unlike Dictionary's `indexer=` (which SILENTLY overwrites),
+    /// Dedup by score. Unlike Dictionary's `indexer=` (which SILENTLY overwrites),
     /// TryAdd keeps the first; on a collision keep whichever row is scored
-    /// (IsScoredPage), mirroring the W19 resume dedup rule in CrawlOrchestrator.
+    /// (IsScoredPage).
     /// </summary>
     private static Dictionary<string, PageRow> BuildDict(IReadOnlyList<PageRow> rows)
     {
@@ -34,7 +34,7 @@ public static class CrawlDiffer
         foreach (var r in rows)
         {
             var k = ReKey(r);
-            // W.1: a later scored row replaces an earlier NON-scored duplicate; TryAdd
+            // A later scored row replaces an earlier NON-scored duplicate; TryAdd
             // alone keeps the FIRST, which would discard a scored retry.
             if (!d.TryAdd(k, r) && r.IsScoredPage && !d[k].IsScoredPage) d[k] = r;
         }
@@ -62,7 +62,7 @@ public static class CrawlDiffer
                 // Equal sums count as Unchanged even if the individual scores moved, e.g. AEO +5
                 // and SEO -5.
                 int delta = (rn.AeoScore + rn.GeoScore + rn.SeoScore) - (ro.AeoScore + ro.GeoScore + ro.SeoScore);
-                // W.1: the score-sum `delta` alone decides the change kind.
+                // The score-sum `delta` alone decides the change kind.
                 var kind = delta > 0 ? ChangeKind.Improved : delta < 0 ? ChangeKind.Regressed : ChangeKind.Unchanged;
                 diffs.Add(new RowDiff(rn.Url, kind,
                     ro.AeoScore, rn.AeoScore, ro.GeoScore, rn.GeoScore, ro.SeoScore, rn.SeoScore,
