@@ -31,7 +31,7 @@ public sealed class AppSettingsStore
             var s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(_path));
             // Any version other than 1, including a missing one that deserializes as 0, yields
             // defaults rather than a partial migration.
-            if (s is null || s.Version != 1) return new AppSettings();
+            if (s is null || s.Version != AppSettings.CurrentVersion) return new AppSettings();
             return s;
         }
         catch { return new AppSettings(); }

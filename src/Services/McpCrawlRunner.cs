@@ -94,7 +94,7 @@ public sealed class McpCrawlRunner
         if (completion != null) ApplyCompletionFindings(orderedRows, completion);
 
         var summary = Summarize(root.ToString(), DateTimeOffset.Now, options.Mode, orderedRows);
-        var snapshot = new CrawlSnapshot(3, root.ToString(), summary.SavedAt,
+        var snapshot = new CrawlSnapshot(CrawlSnapshot.CurrentVersion, root.ToString(), summary.SavedAt,
             summary.AvgAeo, summary.AvgGeo, summary.AvgSeo, orderedRows.Count, summary.CriticalCount, orderedRows,
             options.Mode, finalReports, finalRenderedLinks, completion?.SitemapKeys.ToList());
         var path = _store.Save(snapshot);

@@ -180,7 +180,7 @@ public sealed class ProjectStore
         // restarts it at now.
         var created = ReadProjectMeta(dir)?.CreatedAt ?? DateTimeOffset.Now;
         var summary = ProjectSummary.From(ListCrawls(domain));
-        var p = new Project(1, domain, created, summary);
+        var p = new Project(Project.CurrentVersion, domain, created, summary);
         AtomicWrite(ProjectJson(domain), JsonSerializer.Serialize(p, WriteOpts));
     }
 
@@ -193,7 +193,7 @@ public sealed class ProjectStore
             var p = JsonSerializer.Deserialize<Project>(File.ReadAllText(path));
             // Only schema version 1 is accepted; anything else is treated as no metadata and the
             // project is left out of ListProjects.
-            if (p is null || p.SchemaVersion < 1 || p.SchemaVersion > 1) return null;
+            if (p is null || p.SchemaVersion < 1 || p.SchemaVersion > Project.CurrentVersion) return null;
             return p;
         }
         catch { return null; }
@@ -232,7 +232,7 @@ public sealed class ProjectStore
         {
             var snap = JsonSerializer.Deserialize<CrawlSnapshot>(File.ReadAllText(path));
             // Snapshot schema versions 1 to 3 are readable; anything newer or older reads as null.
-            if (snap is null || snap.SchemaVersion < 1 || snap.SchemaVersion > 3) return null;
+            if (snap is null || snap.SchemaVersion < 1 || snap.SchemaVersion > CrawlSnapshot.CurrentVersion) return null;
             return snap;
         }
         catch { return null; }

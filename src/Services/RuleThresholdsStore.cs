@@ -24,7 +24,7 @@ public sealed class RuleThresholdsStore
             if (!File.Exists(_path)) return new RuleThresholds();
             var t = JsonSerializer.Deserialize<RuleThresholds>(File.ReadAllText(_path));
             // A missing, unreadable or other-version file yields defaults rather than an error.
-            if (t is null || t.Version != 1) return new RuleThresholds();
+            if (t is null || t.Version != RuleThresholds.CurrentVersion) return new RuleThresholds();
             return t;
         }
         catch
@@ -48,7 +48,7 @@ public sealed class RuleThresholdsStore
                 H1MaxLength = Math.Max(0, t.H1MaxLength),
                 ThinContentWordFloor = Math.Max(0, t.ThinContentWordFloor),
                 LinkCountCap = Math.Max(0, t.LinkCountCap),
-                Version = 1
+                Version = RuleThresholds.CurrentVersion
             };
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // Save failures are swallowed; the next Load falls back to the previous file or

@@ -884,7 +884,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     private CrawlSnapshot BuildSnapshot() => new(
-        SchemaVersion: 3,
+        SchemaVersion: CrawlSnapshot.CurrentVersion,
         SiteUrl: _startUrl ?? Url,
         SavedAt: DateTimeOffset.Now,
         AvgAeo: AeoScore,
