@@ -95,8 +95,8 @@ public sealed class CountBrushConverter : IValueConverter
         // or secondary text, whatever the parameter asks for.
         if (n <= 0) return wantBg ? Palette.Transparent : Palette.TextSec;
         return wantCrit
-            ? (wantBg ? (object)Palette.CritBg : Palette.CritFg)
-            : (wantBg ? (object)Palette.WarnBg : Palette.WarnFg);
+            ? (wantBg ? Palette.CritBg : Palette.CritFg)
+            : (wantBg ? Palette.WarnBg : Palette.WarnFg);
     }
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();

@@ -45,14 +45,14 @@ public static class AeoAnalyzer
         var heads = page.Document.QuerySelectorAll("h1,h2,h3").Select(h => h.TextContent.Trim()).ToList();
         // Only exactly one H1 earns its 8 points; two or more score the same as none.
         double structPts = (h1 == 1 ? 8 : 0) + (h2 >= 2 ? 4 : 0)
-            + (heads.Any(t => t.EndsWith("?")) ? 3 : 0);
+            + (heads.Any(h => h.EndsWith("?")) ? 3 : 0);
         Add(ScoreKind.Aeo, "aeo.headings", structPts, 15);
 
         // 3. FAQ (0-15)
         var types = page.JsonLd.SelectMany(b => b.Types).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Counted over H1 to H3 only, so a question in body text or deeper headings does not
         // count.
-        int questions = heads.Count(t => t.EndsWith("?"));
+        int questions = heads.Count(h => h.EndsWith("?"));
         // FAQPage schema wins outright regardless of headings; otherwise 3 or more question
         // headings give 8 and 1 or 2 give 4.
         double faqPts = types.Contains("FAQPage") ? 15 :

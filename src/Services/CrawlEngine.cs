@@ -59,7 +59,7 @@ public sealed class CrawlEngine : ICrawlEngine
         var uaToken = ProductToken(settings.UserAgent);
 
         var seen = new ConcurrentDictionary<string, byte>();
-        var linkedUrls = new ConcurrentDictionary<string, byte>();   // pages on the site actually linked in HTML
+        var linkedKeys = new ConcurrentDictionary<string, byte>();   // pages on the site actually linked in HTML
         var crawledKeys = new ConcurrentDictionary<string, byte>();
         var redirectTargets = new ConcurrentDictionary<string, string>(); // crawled redirect source key → its internal target key
         var refetched = new ConcurrentDictionary<string, byte>();
@@ -114,10 +114,10 @@ public sealed class CrawlEngine : ICrawlEngine
             channel.Writer.TryWrite(u);
         }
         // The start page counts as linked, so it is never reported as an orphan.
-        linkedUrls.TryAdd(startKey, 1);
+        linkedKeys.TryAdd(startKey, 1);
         Enqueue(start);
         // Sitemap entries are queued even if no page links to them; orphan detection relies on
-        // linkedUrls, not on seen.
+        // linkedKeys, not on seen.
         foreach (var s in sitemap.Pages.Values) Enqueue(s.Loc);
 
         // One robots.txt per host, gated per host so a missing/slow host can't stall others.
@@ -198,26 +198,25 @@ public sealed class CrawlEngine : ICrawlEngine
                         // Crawl redirect targets.
                         if (fetch is { } redirectFetch)
                         {
-                            var code = redirectFetch.StatusCode;
-                            if (code is >= 300 and < 400 && redirectFetch.Location != null)
+                            if (redirectFetch.StatusCode is >= 300 and < 400 && redirectFetch.Location != null)
                             {
                                 var next = UrlNormalizer.Resolve(url, redirectFetch.Location);
                                 if (next != null)
                                 {
                                     if (UrlNormalizer.SameHost(next, start))
                                     {
-                                        var finalUrl = UrlNormalizer.Key(url);
+                                        var sourceKey = UrlNormalizer.Key(url);
                                         var target = UrlNormalizer.Key(next);
-                                        linkedUrls.TryAdd(target, 1);
+                                        linkedKeys.TryAdd(target, 1);
                                         // A Location that normalises to the same key would be
                                         // dropped by Enqueue's dedup, so it is re-queued directly,
                                         // at most once per key via refetched, which keeps a
                                         // self-redirect from looping.
-                                        if (target != finalUrl)
+                                        if (target != sourceKey)
                                         {
                                             // Recorded only when source and target differ; the
                                             // summary uses these pairs to find chains.
-                                            redirectTargets[finalUrl] = target;
+                                            redirectTargets[sourceKey] = target;
                                             Enqueue(next);
                                         }
                                         else if (refetched.TryAdd(target, 1))
@@ -292,7 +291,7 @@ public sealed class CrawlEngine : ICrawlEngine
                                 {
                                     // Every same-host link marks its target as linked, even
                                     // nofollow ones, so those pages are not flagged as orphans.
-                                    linkedUrls.TryAdd(UrlNormalizer.Key(lu), 1);
+                                    linkedKeys.TryAdd(UrlNormalizer.Key(lu), 1);
                                     // Don't enqueue links hidden from crawlers via nofollow (link or page-level meta).
                                     if (!l.Nofollow && !row.MetaNofollow) Enqueue(lu);
                                 }
@@ -346,11 +345,11 @@ public sealed class CrawlEngine : ICrawlEngine
         if (sitemap.Found && !reachedMaxPages)
         {
             foreach (var key in sitemapKeys)
-                if (!linkedUrls.ContainsKey(key)) orphanKeys.Add(key);
+                if (!linkedKeys.ContainsKey(key)) orphanKeys.Add(key);
         }
         if (sitemap.Found)
         {
-            foreach (var key in linkedUrls.Keys)
+            foreach (var key in linkedKeys.Keys)
                 if (crawledKeys.ContainsKey(key) && !sitemapKeys.Contains(key)) outsideSitemap.Add(key);
         }
 

@@ -37,7 +37,7 @@ public sealed class PageParser
         var jsonLd = ParseJsonLd(doc);
 
         // Visible text: body text without <script>, <style> and <noscript>.
-        var visible = doc.Body is null ? "" : RemoveHead(doc.Body).TextContent;
+        var visible = doc.Body is null ? "" : WithoutScriptsAndStyles(doc.Body).TextContent;
         // Null separators split on any whitespace; empty entries are dropped so runs of spaces
         // count once.
         var words = visible.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
@@ -118,7 +118,7 @@ public sealed class PageParser
     }
 
     /// <summary>Returns a clone of <paramref name="body"/> with script, style and noscript elements removed.</summary>
-    private static IElement RemoveHead(IElement body)
+    private static IElement WithoutScriptsAndStyles(IElement body)
     {
         var clone = (IElement)body.Clone(deep: true);
         foreach (var s in clone.QuerySelectorAll("script,style,noscript").ToList()) s.Remove();

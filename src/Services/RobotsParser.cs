@@ -29,10 +29,10 @@ public sealed class RobotsRules
     /// <summary>Crawl-delay for the specific agent, else the wildcard group.</summary>
     public double? CrawlDelayFor(string userAgent)
     {
-        var a = MatchGroup(userAgent);
+        var group = MatchGroup(userAgent);
         // An agent's own group delay wins; otherwise it falls back to the "*" delay even when its
         // own group has no Crawl-delay.
-        if (a is not null && a != "*" && _delays.TryGetValue(a, out var own)) return own;
+        if (group is not null && group != "*" && _delays.TryGetValue(group, out var own)) return own;
         return _delays.TryGetValue("*", out var d) ? d : null;
     }
 

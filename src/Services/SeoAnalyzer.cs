@@ -226,9 +226,9 @@ public static class SeoAnalyzer
         {
             // Uses the same filter as the generic count, so it is at least genericCount and never
             // zero here.
-            var anchorTextMax = anchors.Sum(a => (a.TextContent.Trim().Length > 0 || a.QuerySelector("img") is null) ? 1 : 0);
+            var eligibleAnchors = anchors.Sum(a => (a.TextContent.Trim().Length > 0 || a.QuerySelector("img") is null) ? 1 : 0);
             // Example: 10 eligible links with 2 generic earns 2 * 8 / 10 = 1.6.
-            var earned = Math.Round(2.0 * (anchorTextMax - genericCount) / anchorTextMax, 2);
+            var earned = Math.Round(2.0 * (eligibleAnchors - genericCount) / eligibleAnchors, 2);
             Add("seo.anchor_text", earned, 2);
             AddIssue(Severity.Info, "Anchor Text", $"{genericCount} link(s) with empty or generic anchor text.", "Use descriptive anchor text instead of \"click here\"/\"read more\".");
         }

@@ -82,7 +82,7 @@ public static class SitemapParser
             DateTimeStyles.AssumeUniversal,
             out var d)
             ? d
-            : (DateTimeOffset?)null;
+            : null;
     }
 
     /// <summary>

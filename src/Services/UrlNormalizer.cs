@@ -36,8 +36,7 @@ public static class UrlNormalizer
         if (!Uri.TryCreate(baseUri, href.Trim(), out var abs)) return null;
         if (abs.Scheme != Uri.UriSchemeHttp && abs.Scheme != Uri.UriSchemeHttps) return null;
         // strip fragment
-        var builder = new UriBuilder(abs) { Fragment = "" };
-        return builder.Uri;
+        return new UriBuilder(abs) { Fragment = "" }.Uri;
     }
 
     private static string FoldHost(string host)
@@ -65,13 +64,13 @@ public static class UrlNormalizer
 
         // ParseQueryString returns a non-null NameValueCollection (empty if no query),
         // but its AllKeys member is typed string?[]? — null keys have to be filtered.
-        var keptKvp = HttpUtility.ParseQueryString(u.Query);
+        var queryParams = HttpUtility.ParseQueryString(u.Query);
         // Keys are sorted ordinally so "b=1&a=2" and "a=2&b=1" give the same key, e.g.
         // example.com/p?a=2&b=1.
-        var pairs = keptKvp.AllKeys
+        var pairs = queryParams.AllKeys
             .Where(k => k != null && !TrackingParams.Contains(k))
             .OrderBy(k => k, StringComparer.Ordinal)
-            .Select(k => $"{k}={keptKvp[k!]}");
+            .Select(k => $"{k}={queryParams[k!]}");
 
         var query = string.Join("&", pairs);
         return query.Length > 0 ? $"{host}{path}?{query}" : $"{host}{path}";

@@ -110,7 +110,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// The "All crawled URLs" leaf has a predicate that matches every row, so it is excluded by
     /// identity to avoid showing a filter banner for it.
     /// </summary>
-    public bool IsFiltered => SelectedFilter is { Predicate: not null } && (object?)SelectedFilter != _allUrlsLeaf;
+    public bool IsFiltered => SelectedFilter is { Predicate: not null } && SelectedFilter != _allUrlsLeaf;
     public string FilterBannerText => SelectedFilter == null ? "" : $"Filtered: {SelectedFilter.Label} — {Rows.Count:N0} of {_revealed.Count:N0} URLs";
 
     public sealed record TabView(IReadOnlySet<string> Columns, string? SortKey, bool SortDescending, bool ShowCards);
@@ -302,8 +302,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // the current results on screen.
         if (mode == CrawlMode.Advanced)
         {
-            var resolvedPath = LighthouseRuntimeResolver.Resolve(LighthouseCliPath, AppContext.BaseDirectory);
-            if (!resolvedPath.Exists())
+            var runtime = LighthouseRuntimeResolver.Resolve(LighthouseCliPath, AppContext.BaseDirectory);
+            if (!runtime.Exists())
             {
                 ErrorText = "Deep scan needs Lighthouse, which ships with renronix but could not be found. Reinstall the app, or set a Lighthouse path in Preferences → Advanced crawl.";
                 return;
