@@ -34,8 +34,8 @@ public static class AeoAnalyzer
         // A paragraph of 10 to 60 words earns full credit, a longer one half, e.g. 45 words gives
         // 20 and 80 words gives 10.
         double answerPts = early == 0 ? 0 : early <= 60 ? 20 : 10;
-        Add(ScoreKind.Aeo, "aeo.answer_block", answerPts, 20);
-        if (answerPts < 20)
+        Add(ScoreKind.Aeo, ScoreKeys.AnswerBlock, answerPts, ScoreWeights.AnswerBlock);
+        if (answerPts < ScoreWeights.AnswerBlock)
             Warn("Answer Block", "No concise direct-answer summary near the top.",
                  "Add a 40-60 word answer summary directly under the H1.");
 
@@ -46,7 +46,7 @@ public static class AeoAnalyzer
         // Only exactly one H1 earns its 8 points; two or more score the same as none.
         double structPts = (h1 == 1 ? 8 : 0) + (h2 >= 2 ? 4 : 0)
             + (heads.Any(h => h.EndsWith("?")) ? 3 : 0);
-        Add(ScoreKind.Aeo, "aeo.headings", structPts, 15);
+        Add(ScoreKind.Aeo, ScoreKeys.Headings, structPts, ScoreWeights.Headings);
 
         // 3. FAQ (0-15)
         var types = page.JsonLd.SelectMany(b => b.Types).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -58,16 +58,16 @@ public static class AeoAnalyzer
         double faqPts = types.Contains("FAQPage") ? 15 :
                         questions >= 3 ? 8 :
                         questions >= 1 ? 4 : 0;
-        Add(ScoreKind.Aeo, "aeo.faq", faqPts, 15);
-        if (faqPts < 15)
+        Add(ScoreKind.Aeo, ScoreKeys.Faq, faqPts, ScoreWeights.Faq);
+        if (faqPts < ScoreWeights.Faq)
             Warn("Q&A Coverage", "Little question/answer content detected.",
                  "Add an FAQPage block answering the top questions for this page.");
 
         // 4. Schema presence & relevance (0-10)
         double schemaPts = page.JsonLd.Count == 0 ? 0
             : types.Overlaps(AnswerTypes) ? 10 : 5;
-        Add(ScoreKind.Aeo, "aeo.schema", schemaPts, 10);
-        if (schemaPts < 10)
+        Add(ScoreKind.Aeo, ScoreKeys.AeoSchema, schemaPts, ScoreWeights.AeoSchema);
+        if (schemaPts < ScoreWeights.AeoSchema)
             Warn("Structured Data", "No answer-relevant schema (FAQ/Article/HowTo/Product).",
                  "Add JSON-LD matching the page's content type.");
 
@@ -78,16 +78,16 @@ public static class AeoAnalyzer
         // 15; the sum can reach exactly 15 only at 300+ words and ratio at least 0.15.
         var extractPts = Math.Min(page.WordCount / 300.0, 1.0) * 10 + (ratio >= 0.15 ? 5 : 0);
         // The warning test uses the unrounded value, so a score that rounds to 15 can still warn.
-        Add(ScoreKind.Aeo, "aeo.extractability", Math.Round(extractPts, 2), 15);
-        if (extractPts < 15)
+        Add(ScoreKind.Aeo, ScoreKeys.Extractability, Math.Round(extractPts, 2), ScoreWeights.Extractability);
+        if (extractPts < ScoreWeights.Extractability)
             Warn("Extractability", $"Low extractability: thin text ({page.WordCount} words) or high HTML-to-text ratio ({ratio:P0}).",
                  "Add substantive on-page text (aim for 300+ words) and minimize decorative markup.");
 
         // 6. Lists & tables (0-10)
-        double lt = (page.Document.QuerySelector("ul,ol") is not null ? 5 : 0)
+        double listsTablesPts = (page.Document.QuerySelector("ul,ol") is not null ? 5 : 0)
             + (page.Document.QuerySelector("table") is not null ? 5 : 0);
-        Add(ScoreKind.Aeo, "aeo.lists_tables", lt, 10);
-        if (lt < 10)
+        Add(ScoreKind.Aeo, ScoreKeys.ListsTables, listsTablesPts, ScoreWeights.ListsTables);
+        if (listsTablesPts < ScoreWeights.ListsTables)
             Warn("Lists & Tables", "No lists or tables found — comparison and step-by-step content is easier for AI to extract as a list or table.",
                  "Use HTML lists and tables so engines can extract and understand structured information.");
 
@@ -95,16 +95,16 @@ public static class AeoAnalyzer
         string title = page.Title ?? "";
         string meta = page.MetaDescription ?? "";
         // Both bounds are inclusive; a missing title or description counts as length 0.
-        double tm = (title.Length >= t.TitleMin && title.Length <= t.TitleMax ? 5.0 : 0)
+        double titleMetaPts = (title.Length >= t.TitleMin && title.Length <= t.TitleMax ? 5.0 : 0)
                   + (meta.Length >= t.MetaMin && meta.Length <= t.MetaMax ? 5.0 : 0);
-        Add(ScoreKind.Aeo, "aeo.title_meta", tm, 10);
+        Add(ScoreKind.Aeo, ScoreKeys.TitleMeta, titleMetaPts, ScoreWeights.TitleMeta);
 
         // 8. Conciseness (0-5): snippet-ready direct answers prefer short sentences.
         if (page.WordCount == 0)
         {
             // Do not award the 5 points when there is nothing to evaluate
             // (an empty/invalid page would otherwise looks fine on snippets it can't even produce).
-            Add(ScoreKind.Aeo, "aeo.conciseness", 0, 5);
+            Add(ScoreKind.Aeo, ScoreKeys.Conciseness, 0, ScoreWeights.Conciseness);
             Warn("Conciseness", "No visible text to evaluate.", "Add substantive on-page text.");
         }
         else
@@ -119,8 +119,8 @@ public static class AeoAnalyzer
                 : sents.Average(s => s.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length);
             // An average of 25 or less gives 5, up to 35 gives 3, e.g. 30 words gives 3.
             double concPts = avgWords <= 25 ? 5 : avgWords <= 35 ? 3 : 0;
-            Add(ScoreKind.Aeo, "aeo.conciseness", concPts, 5);
-            if (concPts < 5)
+            Add(ScoreKind.Aeo, ScoreKeys.Conciseness, concPts, ScoreWeights.Conciseness);
+            if (concPts < ScoreWeights.Conciseness)
                 Warn("Conciseness", $"Long sentences detected (average {avgWords:F1} words); text reads like walls of content.",
                      "Shorten sentences to under 25 words on average for better snippet extraction and readability.");
         }

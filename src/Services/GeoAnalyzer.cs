@@ -35,12 +35,12 @@ public static class GeoAnalyzer
         int quotes = doc.QuerySelectorAll("blockquote").Length;
         // Each part gives partial credit; for example, 3 statistics, 1 source and no quote give 6
         // + 4 + 0 = 10 out of 25.
-        double citability = Math.Min(25,
+        double citability = Math.Min(ScoreWeights.Citability,
             (stats >= 5 ? 10 : stats / 5.0 * 10) +
             (sources >= 2 ? 8 : sources >= 1 ? 4 : 0) +
             (quotes >= 1 ? 7 : 0));
-        Contribute(r, "geo.citability", Math.Round(citability, 2), 25);
-        if (citability < 25)
+        Contribute(r, ScoreKeys.Citability, Math.Round(citability, 2), ScoreWeights.Citability);
+        if (citability < ScoreWeights.Citability)
             Miss(r, Severity.Warning, "Citability", "Fewer than two statistics, quotes, or sourced citations found in the body text.", "Add sourced data points and outbound citations engines can attribute.");
 
         // 2) Authorship / E-E-A-T
@@ -50,7 +50,7 @@ public static class GeoAnalyzer
             || fields.Contains("author")
             || types.Contains("Person");
         double authorScore = hasAuthor ? 15 : 0;
-        Contribute(r, "geo.author", authorScore, 15);
+        Contribute(r, ScoreKeys.Author, authorScore, ScoreWeights.Author);
         if (authorScore == 0)
             Miss(r, Severity.Warning, "Author E-E-A-T", "No author byline or author schema.", "Add a visible byline and Person/author schema with credentials.");
 
@@ -59,15 +59,15 @@ public static class GeoAnalyzer
         double freshness = newest is null ? 0 :
             (now - newest.Value).TotalDays <= 180 ? 15 :
             (now - newest.Value).TotalDays <= 540 ? 8 : 3;
-        Contribute(r, "geo.freshness", freshness, 15);
-        if (freshness < 15)
+        Contribute(r, ScoreKeys.Freshness, freshness, ScoreWeights.Freshness);
+        if (freshness < ScoreWeights.Freshness)
             Miss(r, Severity.Warning, "Freshness", "No published/modified date found or content is stale.", "Add or update datePublished/dateModified so content is within ~180 days.");
 
         // 4) Entity clarity
         double entity = (types.Contains("Organization") || types.Contains("Person") ? 8 : 0)
                       + (fields.Contains("sameAs") ? 7 : 0);
-        Contribute(r, "geo.entity", entity, 15);
-        if (entity < 15)
+        Contribute(r, ScoreKeys.Entity, entity, ScoreWeights.Entity);
+        if (entity < ScoreWeights.Entity)
             Miss(r, Severity.Info, "Entity", "The brand is not linked to authoritative profiles (no sameAs or organization markup found).", "Add Organization/Person schema with sameAs to Wikidata/LinkedIn.");
 
         // 5) Trust
@@ -79,19 +79,19 @@ public static class GeoAnalyzer
         double trust = (page.IsHttps ? 4 : 0)
                      + (page.JsonLd.Any(b => b.ParseOk) ? 3 : 0)
                      + (hasContact ? 3 : 0);
-        Contribute(r, "geo.trust", trust, 10);
-        if (trust < 10)
+        Contribute(r, ScoreKeys.Trust, trust, ScoreWeights.Trust);
+        if (trust < ScoreWeights.Trust)
             Miss(r, Severity.Warning, "Trust", "One or more trust signals are missing: HTTPS, structured data, or visible contact info.", "Serve over HTTPS, add valid schema, and expose contact info.");
 
         // 6) Depth
         double depth = page.WordCount >= 800 ? 10 : page.WordCount >= 400 ? 6 : page.WordCount >= 150 ? 3 : 0;
-        Contribute(r, "geo.depth", depth, 10);
-        if (depth < 10)
+        Contribute(r, ScoreKeys.Depth, depth, ScoreWeights.Depth);
+        if (depth < ScoreWeights.Depth)
             Miss(r, Severity.Warning, "Depth", "Body content is too thin to demonstrate depth on this topic.", "Expand the page with substantive, original content.");
 
         // 7) AI bot access
         double bot = botAccess switch { BotVerdict.Allowed => 10, BotVerdict.Partial => 5, _ => 0 };
-        Contribute(r, "geo.bot_access", bot, 10);
+        Contribute(r, ScoreKeys.BotAccess, bot, ScoreWeights.BotAccess);
         if (botAccess != BotVerdict.Allowed)
             Miss(r, botAccess == BotVerdict.Blocked ? Severity.Critical : Severity.Warning, "AI Bot Access", "One or more AI crawlers are blocked from this page.", "Allow major AI user-agents in robots.txt unless intentionally withheld.");
 

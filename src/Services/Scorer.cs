@@ -16,11 +16,11 @@ public static class Scorer
     {
         // AwayFromZero makes a half round up, e.g. 0.625 * 100 = 62.5 gives 63 rather than the
         // banker's 62.
-        var citability = (int)Math.Round(Ratio(contributions, "geo.citability") * 100, MidpointRounding.AwayFromZero);
+        var citability = (int)Math.Round(Ratio(contributions, ScoreKeys.Citability) * 100, MidpointRounding.AwayFromZero);
 
         // Exactly half counts as passing, e.g. 5 of 10 earned.
-        var answerBlock = Ratio(contributions, "aeo.answer_block") >= 0.5;
-        var faq = Ratio(contributions, "aeo.faq") >= 0.5;
+        var answerBlock = Ratio(contributions, ScoreKeys.AnswerBlock) >= 0.5;
+        var faq = Ratio(contributions, ScoreKeys.Faq) >= 0.5;
         var answerStatus = answerBlock && faq ? "Yes" : answerBlock || faq ? "Partial" : "No";
 
         return new Scores(

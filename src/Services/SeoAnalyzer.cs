@@ -22,59 +22,59 @@ public static class SeoAnalyzer
         var title = page.Title ?? "";
         if (title.Length == 0)
         {
-            Add("seo.title", 0, 15);
+            Add(ScoreKeys.SeoTitle, 0, ScoreWeights.SeoTitle);
             AddIssue(Severity.Critical, "Title", "Page has no <title> tag.", $"Add a unique {t.TitleMin}-{t.TitleMax} character <title> that describes the page.");
         }
         else if (title.Length < t.TitleMin || title.Length > t.TitleMax)
         {
-            Add("seo.title", 7.5, 15);
+            Add(ScoreKeys.SeoTitle, 7.5, ScoreWeights.SeoTitle);
             AddIssue(Severity.Warning, "Title", $"Title is {title.Length} characters (ideal {t.TitleMin}-{t.TitleMax}).", $"Rewrite the title to fall within {t.TitleMin}-{t.TitleMax} characters.");
         }
         else
         {
-            Add("seo.title", 15, 15);
+            Add(ScoreKeys.SeoTitle, 15, ScoreWeights.SeoTitle);
         }
 
         var meta = page.MetaDescription ?? "";
         if (meta.Length == 0)
         {
-            Add("seo.meta_desc", 0, 10);
+            Add(ScoreKeys.SeoMetaDesc, 0, ScoreWeights.SeoMetaDesc);
             AddIssue(Severity.Warning, "Meta Description", "No meta description.", $"Add a {t.MetaMin}-{t.MetaMax} character meta description summarizing the page.");
         }
         else if (meta.Length < t.MetaMin || meta.Length > t.MetaMax)
         {
-            Add("seo.meta_desc", 5, 10);
+            Add(ScoreKeys.SeoMetaDesc, 5, ScoreWeights.SeoMetaDesc);
             AddIssue(Severity.Warning, "Meta Description", $"Meta description is {meta.Length} characters (ideal {t.MetaMin}-{t.MetaMax}).", $"Adjust the meta description to fall within {t.MetaMin}-{t.MetaMax} characters.");
         }
         else
         {
-            Add("seo.meta_desc", 10, 10);
+            Add(ScoreKeys.SeoMetaDesc, 10, ScoreWeights.SeoMetaDesc);
         }
 
         var canonicalRaw = doc.QuerySelector("link[rel='canonical']")?.GetAttribute("href")?.Trim();
         if (string.IsNullOrEmpty(canonicalRaw))
         {
-            Add("seo.canonical", 0, 10);
+            Add(ScoreKeys.SeoCanonical, 0, ScoreWeights.SeoCanonical);
             AddIssue(Severity.Warning, "Canonical", "No canonical link.", "Add <link rel=\"canonical\"> with the page's absolute preferred URL.");
         }
         else if (!Uri.TryCreate(canonicalRaw, UriKind.Absolute, out var canonicalUri) || canonicalUri.IsFile)
         {
-            Add("seo.canonical", 5, 10);
+            Add(ScoreKeys.SeoCanonical, 5, ScoreWeights.SeoCanonical);
             AddIssue(Severity.Warning, "Canonical", "Canonical href is not an absolute URL.", "Use an absolute https URL in the canonical link.");
         }
         else if (!UrlNormalizer.SameHost(canonicalUri, page.Url))
         {
-            Add("seo.canonical", 5, 10);
+            Add(ScoreKeys.SeoCanonical, 5, ScoreWeights.SeoCanonical);
             AddIssue(Severity.Info, "Canonical", $"Canonical points to a different host ({canonicalUri.Host}).", "Confirm the cross-host canonical is intentional.");
         }
         else
         {
-            Add("seo.canonical", 10, 10);
+            Add(ScoreKeys.SeoCanonical, 10, ScoreWeights.SeoCanonical);
         }
 
         if (!page.IsHttps)
         {
-            Add("seo.https", 0, 15);
+            Add(ScoreKeys.SeoHttps, 0, ScoreWeights.SeoHttps);
             AddIssue(Severity.Critical, "HTTPS", "Page is not served over HTTPS.", "Serve the page over HTTPS and redirect http to https.");
         }
         else
@@ -84,12 +84,12 @@ public static class SeoAnalyzer
                 .Count(u => u.StartsWith("http://", StringComparison.OrdinalIgnoreCase));
             if (mixed > 0)
             {
-                Add("seo.https", 7.5, 15);
+                Add(ScoreKeys.SeoHttps, 7.5, ScoreWeights.SeoHttps);
                 AddIssue(Severity.Warning, "Mixed Content", $"{mixed} insecure http:// sub-resource(s) on an HTTPS page.", "Load all sub-resources over https to avoid mixed-content blocking.");
             }
             else
             {
-                Add("seo.https", 15, 15);
+                Add(ScoreKeys.SeoHttps, 15, ScoreWeights.SeoHttps);
             }
         }
 
@@ -97,23 +97,23 @@ public static class SeoAnalyzer
         // A whitespace-only lang is treated the same as a missing one.
         if (string.IsNullOrEmpty(lang?.Trim()))
         {
-            Add("seo.lang", 0, 5);
+            Add(ScoreKeys.SeoLang, 0, ScoreWeights.SeoLang);
             AddIssue(Severity.Warning, "Lang", "<html> has no lang attribute.", "Add a lang attribute (e.g. <html lang=\"en\">).");
         }
         else
         {
-            Add("seo.lang", 5, 5);
+            Add(ScoreKeys.SeoLang, 5, ScoreWeights.SeoLang);
         }
 
         var hasViewport = doc.QuerySelector("meta[name='viewport']") is not null;
         if (!hasViewport)
         {
-            Add("seo.viewport", 0, 5);
+            Add(ScoreKeys.SeoViewport, 0, ScoreWeights.SeoViewport);
             AddIssue(Severity.Warning, "Viewport", "No responsive viewport meta tag.", "Add <meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">.");
         }
         else
         {
-            Add("seo.viewport", 5, 5);
+            Add(ScoreKeys.SeoViewport, 5, ScoreWeights.SeoViewport);
         }
 
         // Either a meta charset or an http-equiv content-type naming a charset satisfies the
@@ -124,18 +124,18 @@ public static class SeoAnalyzer
                           && (m.GetAttribute("content") ?? "").Contains("charset", StringComparison.OrdinalIgnoreCase));
         if (!hasCharset)
         {
-            Add("seo.charset", 0, 3);
+            Add(ScoreKeys.SeoCharset, 0, ScoreWeights.SeoCharset);
             AddIssue(Severity.Info, "Charset", "No character encoding declared.", "Add <meta charset=\"utf-8\"> as the first element in <head>.");
         }
         else
         {
-            Add("seo.charset", 3, 3);
+            Add(ScoreKeys.SeoCharset, 3, ScoreWeights.SeoCharset);
         }
 
         var h1s = doc.QuerySelectorAll("h1");
         if (h1s.Length == 0)
         {
-            Add("seo.h1", 0, 12);
+            Add(ScoreKeys.SeoH1, 0, ScoreWeights.SeoH1);
             AddIssue(Severity.Critical, "H1", "Page has no H1 heading.", "Add a single descriptive H1 to the page.");
         }
         else
@@ -145,22 +145,22 @@ public static class SeoAnalyzer
             // emitted.
             if (h1s.Length > 1)
             {
-                Add("seo.h1", 6, 12);
+                Add(ScoreKeys.SeoH1, 6, ScoreWeights.SeoH1);
                 AddIssue(Severity.Warning, "H1", $"Page has {h1s.Length} H1 headings.", "Use exactly one H1 per page.");
             }
             else if (firstH1.Length == 0)
             {
-                Add("seo.h1", 6, 12);
+                Add(ScoreKeys.SeoH1, 6, ScoreWeights.SeoH1);
                 AddIssue(Severity.Warning, "H1", "H1 is empty.", "Give the H1 descriptive text.");
             }
             else if (firstH1.Length > t.H1MaxLength)
             {
-                Add("seo.h1", 6, 12);
+                Add(ScoreKeys.SeoH1, 6, ScoreWeights.SeoH1);
                 AddIssue(Severity.Info, "H1", $"H1 is {firstH1.Length} characters (over {t.H1MaxLength}).", "Shorten the H1 to a concise descriptive phrase.");
             }
             else
             {
-                Add("seo.h1", 12, 12);
+                Add(ScoreKeys.SeoH1, 12, ScoreWeights.SeoH1);
             }
         }
 
@@ -178,22 +178,22 @@ public static class SeoAnalyzer
         }
         if (skipped)
         {
-            Add("seo.hierarchy", 0, 5);
+            Add(ScoreKeys.SeoHierarchy, 0, ScoreWeights.SeoHierarchy);
             AddIssue(Severity.Warning, "Heading Hierarchy", "Heading levels are skipped (e.g. H1 -> H3).", "Nest headings sequentially without skipping levels.");
         }
         else
         {
-            Add("seo.hierarchy", 5, 5);
+            Add(ScoreKeys.SeoHierarchy, 5, ScoreWeights.SeoHierarchy);
         }
 
         if (page.WordCount < t.ThinContentWordFloor)
         {
-            Add("seo.thin_content", 0, 5);
+            Add(ScoreKeys.SeoThinContent, 0, ScoreWeights.SeoThinContent);
             AddIssue(Severity.Warning, "Thin Content", $"Only {page.WordCount} visible words.", $"Add substantive content (aim well above {t.ThinContentWordFloor} words).");
         }
         else
         {
-            Add("seo.thin_content", 5, 5);
+            Add(ScoreKeys.SeoThinContent, 5, ScoreWeights.SeoThinContent);
         }
 
         var images = doc.QuerySelectorAll("img");
@@ -203,13 +203,13 @@ public static class SeoAnalyzer
         {
             // Credit is proportional, e.g. 3 of 4 images with alt earns 8 * 3 / 4 = 6.
             // images.Length is non-zero because missingAlt > 0.
-            var altEarned = 8.0 * (images.Length - missingAlt) / images.Length;
-            Add("seo.image_alt", Math.Round(altEarned, 2), 8);
+            var altEarned = ScoreWeights.SeoImageAlt * (images.Length - missingAlt) / images.Length;
+            Add(ScoreKeys.SeoImageAlt, Math.Round(altEarned, 2), ScoreWeights.SeoImageAlt);
             AddIssue(Severity.Warning, "Image Alt", $"{missingAlt} image(s) missing an alt attribute.", "Add descriptive alt text to every meaningful image.");
         }
         else
         {
-            Add("seo.image_alt", 8, 8);
+            Add(ScoreKeys.SeoImageAlt, 8, ScoreWeights.SeoImageAlt);
         }
 
         var anchors = page.Anchors.ToList();
@@ -228,31 +228,31 @@ public static class SeoAnalyzer
             // zero here.
             var eligibleAnchors = anchors.Sum(a => (a.TextContent.Trim().Length > 0 || a.QuerySelector("img") is null) ? 1 : 0);
             // Example: 10 eligible links with 2 generic earns 2 * 8 / 10 = 1.6.
-            var earned = Math.Round(2.0 * (eligibleAnchors - genericCount) / eligibleAnchors, 2);
-            Add("seo.anchor_text", earned, 2);
+            var earned = Math.Round(ScoreWeights.SeoAnchorText * (eligibleAnchors - genericCount) / eligibleAnchors, 2);
+            Add(ScoreKeys.SeoAnchorText, earned, ScoreWeights.SeoAnchorText);
             AddIssue(Severity.Info, "Anchor Text", $"{genericCount} link(s) with empty or generic anchor text.", "Use descriptive anchor text instead of \"click here\"/\"read more\".");
         }
         else
         {
-            Add("seo.anchor_text", 2, 2);
+            Add(ScoreKeys.SeoAnchorText, 2, ScoreWeights.SeoAnchorText);
         }
 
         // Counts all anchors, including image-only ones excluded from the anchor-text check.
         if (anchors.Count > t.LinkCountCap)
         {
-            Add("seo.link_count", 0, 2);
+            Add(ScoreKeys.SeoLinkCount, 0, ScoreWeights.SeoLinkCount);
             AddIssue(Severity.Info, "Link Count", $"{anchors.Count} on-page links (over {t.LinkCountCap}).", "Reduce the number of on-page links to keep link equity focused.");
         }
         else
         {
-            Add("seo.link_count", 2, 2);
+            Add(ScoreKeys.SeoLinkCount, 2, ScoreWeights.SeoLinkCount);
         }
 
         if (!page.IsHttps)
         {
             // On HTTP the headers are not assessed and full credit is given; the HTTPS check
             // already penalises the page.
-            Add("seo.security_headers", 3, 3);
+            Add(ScoreKeys.SeoSecurityHeaders, 3, ScoreWeights.SeoSecurityHeaders);
         }
         else
         {
@@ -264,7 +264,7 @@ public static class SeoAnalyzer
             var referrer = headers.ContainsKey("Referrer-Policy");
             var present = (hsts ? 1 : 0) + (nosniff ? 1 : 0) + (framing ? 1 : 0) + (referrer ? 1 : 0);
             // Each of the four headers is worth a quarter, e.g. 3 present earns 3 * 3 / 4 = 2.25.
-            Add("seo.security_headers", Math.Round(3.0 * present / 4, 2), 3);
+            Add(ScoreKeys.SeoSecurityHeaders, Math.Round(ScoreWeights.SeoSecurityHeaders * present / 4, 2), ScoreWeights.SeoSecurityHeaders);
             if (!hsts) AddIssue(Severity.Info, "Security Headers", "Missing Strict-Transport-Security (HSTS).", "Add a Strict-Transport-Security response header.");
             if (!nosniff) AddIssue(Severity.Info, "Security Headers", "Missing X-Content-Type-Options: nosniff.", "Add X-Content-Type-Options: nosniff.");
             if (!framing) AddIssue(Severity.Info, "Security Headers", "No X-Frame-Options or CSP frame-ancestors.", "Add X-Frame-Options or a CSP frame-ancestors directive.");
